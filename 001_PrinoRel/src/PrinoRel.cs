@@ -145,27 +145,4 @@ namespace PrinoRel
             return "PrinoRel - " + role + " - v. " + Version + " (by " + Author + ")";
         }
     }
-
-    internal static class CaptureProtection
-    {
-        private const UInt32 WDA_NONE = 0;
-        private const UInt32 WDA_EXCLUDEFROMCAPTURE = 17;
-        [DllImport("user32.dll")]
-        private static extern bool SetWindowDisplayAffinity(IntPtr hWnd, UInt32 affinity);
-
-        public static bool Exclude(Form form)
-        {
-            // Reading Handle creates the window handle if needed. Any exception, or an affinity
-            // the system rejects, yields false and the window stays capturable.
-            try { return SetWindowDisplayAffinity(form.Handle, WDA_EXCLUDEFROMCAPTURE); }
-            catch { return false; }
-        }
-
-        public static bool SetExcluded(Form form, bool excluded)
-        {
-            // WDA_NONE restores normal capture.
-            try { return SetWindowDisplayAffinity(form.Handle, excluded ? WDA_EXCLUDEFROMCAPTURE : WDA_NONE); }
-            catch { return false; }
-        }
-    }
 }

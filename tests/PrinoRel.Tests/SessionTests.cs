@@ -1,0 +1,127 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace PrinoRel.Tests
+{
+    /// <summary>
+    /// Host and Client windows in one process on 127.0.0.1, joined as the program joins them.
+    /// </summary>
+    public class SessionTests : IDisposable
+    {
+        private readonly int port;
+        private HostWindow host;
+        private ClientWindow client;
+
+        public SessionTests()
+        {
+            Fresh.Reset();
+            var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            Fresh.WriteConfig("Role=Host", "Port=" + port);
+            string error;
+            Assert.True(HostPasswordManager.TrySetPassword("Richtig-1", "Richtig-1", out error));
+        }
+
+        private void Start(UserSettings clientSettings)
+        {
+            Ui.Run(() =>
+            {
+                host = new HostWindow(AppConfig.Load(), UserSettings.Defaults()); host.Show();
+                client = new ClientWindow(clientSettings); client.Show();
+            });
+        }
+
+        /// <summary>
+        /// Display mode 0: black and blue also hide the system cursors, which starts the test
+        /// runner as the cursor guard.
+        /// </summary>
+        private static UserSettings NoPrivacyScreen() { UserSettings settings = UserSettings.Defaults(); settings.HostDisplayMode = 0; return settings; }
+
+        private void Connect(string address, string password)
+        {
+            Ui.Run(() => { client.AddressBox.Text = address; client.PortBox.Text = port.ToString(); client.PasswordBox.Text = password; client.ConnectButton.PerformClick(); });
+        }
+
+        private T OpenForm<T>() where T : Form { return Ui.Run(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible)); }
+
+        public void Dispose()
+        {
+            Ui.Run(() => { if (client != null) client.Close(); if (host != null) host.Close(); });
+            Ui.WaitUntil(() => OpenForm<ClientViewerForm>() == null && OpenForm<HostSessionControlForm>() == null, 5000);
+        }
+
+        [Fact]
+        public void ConnectByConnectCodeShowsTheHostDesktopAndMovesTheRing()
+        {
+            UserSettings settings = NoPrivacyScreen();
+            settings.CursorHighlightMode = 1;
+            Start(settings);
+            Connect(PrinoRelConnectCode.Create(IPAddress.Loopback, port), "Richtig-1");
+            Assert.True(Ui.WaitUntil(() => client.Session != null && client.Session.Viewer != null && client.Session.Viewer.Frame != null));
+            Assert.Equal(port.ToString(), client.PortBox.Text);
+            Assert.True(Ui.WaitUntil(() => host.StatusText == "Client verbunden"));
+            Assert.NotNull(OpenForm<HostSessionControlForm>());
+
+            // Host and Client share one screen here: the viewer moves away from the point, or its
+            // own pointer moves would be sent back.
+            Ui.Run(() => client.Session.Viewer.Bounds = new Rectangle(700, 450, 400, 300));
+            client.Session.SendPointer(new Point(300, 200));
+            Assert.True(Ui.WaitUntil(() => Cursor.Position == new Point(300, 200)));
+            Assert.True(Ui.WaitUntil(() => { CursorHighlightForm ring = OpenForm<CursorHighlightForm>(); return ring != null && ring.Location == new Point(257, 157); }));
+
+            Ui.Run(() => client.ConnectButton.PerformClick());
+            Assert.True(Ui.WaitUntil(() => host.StatusText == "Verbindung beendet" && client.StatusText == "Verbindung beendet"));
+            Assert.Null(OpenForm<HostSessionControlForm>());
+        }
+
+        [Fact]
+        public void WrongPasswordAndLockedHostAreRefused()
+        {
+            Start(NoPrivacyScreen());
+            Connect("127.0.0.1", "Falsch-1");
+            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("Kennwort ist falsch") && client.Session == null));
+
+            Connect("127.0.0.1", "Richtig-1");
+            Assert.True(Ui.WaitUntil(() => host.Server.Current != null && OpenForm<HostSessionControlForm>() != null));
+            Ui.Run(() => host.Server.Current.Apply(HostSafetyChoice.EndSessionAndLock));
+            Assert.True(Ui.WaitUntil(() => client.StatusText == "Verbindung beendet" && client.Session == null));
+            Assert.True(AppConfig.Load().HostLocked);
+            Assert.Contains("gesperrt", Ui.Run(() => host.StatusText));
+
+            Connect("127.0.0.1", "Richtig-1");
+            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("gesperrt") && client.Session == null));
+        }
+
+        [Fact]
+        public void RestoreDisplayDropsThePrivacyScreen()
+        {
+            UserSettings settings = UserSettings.Defaults();
+            settings.HostDisplayMode = 3;
+            Start(settings);
+            Connect("127.0.0.1", "Richtig-1");
+            Assert.True(Ui.WaitUntil(() => OpenForm<PrivacyOverlayForm>() != null));
+            Ui.Run(() => host.Server.Current.Apply(HostSafetyChoice.RestoreDisplay));
+            Assert.True(Ui.WaitUntil(() => OpenForm<PrivacyOverlayForm>() == null));
+            Thread.Sleep(500);
+            Assert.Null(OpenForm<PrivacyOverlayForm>());
+            Assert.NotNull(host.Server.Current);
+        }
+
+        [Fact]
+        public void TrialLimitRefusesTheSessionPastIt()
+        {
+            File.WriteAllText(Path.Combine(Fresh.ConfigFolder, "trial.ini"), "Sessions=" + AppInfo.TrialSessionLimit);
+            Start(NoPrivacyScreen());
+            Connect("127.0.0.1", "Richtig-1");
+            Assert.Contains("Testverbindungen sind verbraucht", Ui.Run(() => client.StatusText));
+            Thread.Sleep(500);
+            Assert.Null(host.Server.Current);
+        }
+    }
+}
