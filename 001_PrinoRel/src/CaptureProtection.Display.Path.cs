@@ -329,9 +329,9 @@ namespace PrinoRel
         {
             Size = new Size(30, 30);
             Cursor = Cursors.SizeNESW;
-            BackColor = Color.Transparent;
             SetStyle(ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor |
                      ControlStyles.OptimizedDoubleBuffer, true);
+            BackColor = Color.Transparent;
         }
         protected override void OnPaint(PaintEventArgs e)
         {

@@ -77,25 +77,32 @@ namespace PrinoRel
 
         /// <summary>
         /// The check before a Client connects. With a licence it always passes and trial is false.
-        /// Without one it counts a trial session and passes while fewer than
-        /// AppInfo.TrialSessionLimit have been started; otherwise error says why.
+        /// Without one it passes while fewer than AppInfo.TrialSessionLimit trial sessions have
+        /// started; otherwise error says why.
         /// </summary>
-        public static bool TryStartClientSession(out bool trial, out string error)
+        public static bool CanStartClientSession(out bool trial, out string error)
         {
             LicenseInfo info;
             error = null; trial = !TryGetInstalled(out info);
-            if (!trial) return true;
+            if (!trial || TrialSessionsUsed() < AppInfo.TrialSessionLimit) return true;
+            error = L10n.T("Alle " + AppInfo.TrialSessionLimit + " Testverbindungen sind verbraucht. Bitte schalten Sie PrinoRel über „Lizenz“ frei.", "All " + AppInfo.TrialSessionLimit + " trial connections have been used. Please activate PrinoRel under \"Licence\".");
+            return false;
+        }
+
+        /// <summary>
+        /// Counts a trial session once the Host has accepted it.
+        /// </summary>
+        public static void CountTrialSession()
+        {
             string path = ConfigFile("trial.ini");
-            string stored; int used;
-            if (!ReadValues(path).TryGetValue("Sessions", out stored) || !int.TryParse(stored, out used)) used = 0;
-            if (used >= AppInfo.TrialSessionLimit)
-            {
-                error = L10n.T("Alle " + AppInfo.TrialSessionLimit + " Testverbindungen sind verbraucht. Bitte schalten Sie PrinoRel über „Lizenz“ frei.", "All " + AppInfo.TrialSessionLimit + " trial connections have been used. Please activate PrinoRel under \"Licence\".");
-                return false;
-            }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllLines(path, new[] { "Sessions=" + (used + 1) }, new UTF8Encoding(true));
-            return true;
+            File.WriteAllLines(path, new[] { "Sessions=" + (TrialSessionsUsed() + 1) }, new UTF8Encoding(true));
+        }
+
+        private static int TrialSessionsUsed()
+        {
+            string stored; int used;
+            return ReadValues(ConfigFile("trial.ini")).TryGetValue("Sessions", out stored) && int.TryParse(stored, out used) ? used : 0;
         }
 
         private static bool Verify(string name, string email, string code)

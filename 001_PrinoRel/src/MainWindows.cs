@@ -35,7 +35,7 @@ namespace PrinoRel
             password.Click += delegate { HostPasswordManager.LaunchEditor(this); ReadConfig(); };
             UiTheme.PrimaryButton(password); Controls.Add(password);
             Button settingsButton = new Button { Text = L10n.T("Einstellungen", "Settings"), Size = new Size(180, 38), Location = new Point(216, 170) };
-            settingsButton.Click += delegate { ShowSettings(); };
+            settingsButton.Click += delegate { ShowSettings(); ReadConfig(); };
             UiTheme.SecondaryButton(settingsButton); Controls.Add(settingsButton);
             ConnectButton = new Button { Text = L10n.T("PrinoRel Connect", "PrinoRel Connect"), Size = new Size(180, 38), Location = new Point(406, 170) };
             ConnectButton.Click += delegate { ToggleConnect(); };
@@ -179,7 +179,7 @@ namespace PrinoRel
             if (address.Length == 0) { SetStatus("Fehler: " + L10n.T("bitte eine Host-Adresse eingeben", "please enter a host address")); return; }
             AddressBox.Text = address; PortBox.Text = port.ToString();
             bool trial; string error;
-            if (!LicenseManager.TryStartClientSession(out trial, out error)) { SetStatus(error); return; }
+            if (!LicenseManager.CanStartClientSession(out trial, out error)) { SetStatus(error); return; }
             SetStatus(L10n.T("Verbindung zu ", "Connecting to ") + address + " …");
             session = new ClientSession(this, settings, SetStatus, ShowHostDisplayMode, SessionEnded);
             ConnectButton.Text = L10n.T("Trennen", "Disconnect"); UiTheme.ConnectionButton(ConnectButton, true);

@@ -496,6 +496,7 @@ namespace PrinoRel
                 }
                 if (type != SessionChannel.Accepted) { status("Verbindung fehlgeschlagen: " + RefusalText(type == SessionChannel.Refused && payload.Length >= 4 ? BitConverter.ToInt32(payload, 0) : 0)); return; }
                 running = connected = true;
+                if (trial) LicenseManager.CountTrialSession();
                 SendOptions();
                 ui.Invoke(new MethodInvoker(delegate { OpenViewer(trial); }));
                 status("Verbunden");

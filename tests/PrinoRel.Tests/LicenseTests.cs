@@ -37,10 +37,11 @@ namespace PrinoRel.Tests
             bool trial; string error;
             for (int i = 0; i < AppInfo.TrialSessionLimit; i++)
             {
-                Assert.True(LicenseManager.TryStartClientSession(out trial, out error));
+                Assert.True(LicenseManager.CanStartClientSession(out trial, out error));
                 Assert.True(trial);
+                LicenseManager.CountTrialSession();
             }
-            Assert.False(LicenseManager.TryStartClientSession(out trial, out error));
+            Assert.False(LicenseManager.CanStartClientSession(out trial, out error));
             Assert.Contains("Lizenz", error);
         }
     }

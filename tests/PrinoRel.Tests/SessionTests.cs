@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -122,6 +123,83 @@ namespace PrinoRel.Tests
             Assert.Contains("Testverbindungen sind verbraucht", Ui.Run(() => client.StatusText));
             Thread.Sleep(500);
             Assert.Null(host.Server.Current);
+        }
+
+        [Fact]
+        public void DroppedFolderArrivesOnTheClientDesktopAndACancelledOneLeavesNothing()
+        {
+            string source = Path.Combine(Path.GetTempPath(), "prinorel-drop-" + Guid.NewGuid().ToString("N"), "Bericht");
+            Directory.CreateDirectory(Path.Combine(source, "Anhang"));
+            File.WriteAllText(Path.Combine(source, "notiz.txt"), "Hallo Client");
+            byte[] large = new byte[300 * 1024]; new Random(7).NextBytes(large);
+            File.WriteAllBytes(Path.Combine(source, "Anhang", "bild.bin"), large);
+            Start(NoPrivacyScreen());
+            Connect("127.0.0.1", "Richtig-1");
+            Assert.True(Ui.WaitUntil(() => OpenForm<ClientDropTargetForm>() != null && client.Session != null));
+            ClientDropTargetForm target = OpenForm<ClientDropTargetForm>();
+
+            Ui.Run(() => DragAndDrop.Drop(target, source));
+            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("auf dem Client-Desktop gespeichert")));
+            Assert.Equal("Hallo Client", File.ReadAllText(Path.Combine(Fresh.Desktop, "Bericht", "notiz.txt")));
+            Assert.Equal(large, File.ReadAllBytes(Path.Combine(Fresh.Desktop, "Bericht", "Anhang", "bild.bin")));
+            Assert.Contains("abgeschlossen", Ui.Run(() => host.StatusText));
+
+            Directory.Delete(Path.Combine(Fresh.Desktop, "Bericht"), true);
+            FieldInfo pending = typeof(ClientDropTargetForm).GetField("transferCancellation", BindingFlags.Instance | BindingFlags.NonPublic);
+            Assert.True(Ui.WaitUntil(() => pending.GetValue(target) == null));
+            Ui.Run(() =>
+            {
+                DragAndDrop.Drop(target, source);
+                ((TransferCancellation)pending.GetValue(target)).Cancel();
+            });
+            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("wurde abgebrochen")));
+            Assert.Empty(Directory.GetFileSystemEntries(Fresh.Desktop));
+            Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "PrinoRel-Empfang-*"));
+        }
+
+        [Fact]
+        public void PreviewReachesTheHostOnlyWhileItIsOn()
+        {
+            Start(NoPrivacyScreen());
+            Connect("127.0.0.1", "Richtig-1");
+            Assert.True(Ui.WaitUntil(() => client.Session != null && client.Session.Viewer != null && client.Session.Viewer.Frame != null));
+            Thread.Sleep(2500);
+            Assert.Null(OpenForm<ClientPreviewForm>());
+
+            UserSettings on = NoPrivacyScreen(); on.ShowClientPreviewOnHost = true;
+            client.Session.UpdateSettings(on);
+            Assert.True(Ui.WaitUntil(() => OpenForm<ClientPreviewForm>() != null));
+        }
+
+        [Fact]
+        public void ClipboardTextCrossesToTheHostAndBack()
+        {
+            Start(NoPrivacyScreen());
+            AppConfig config = AppConfig.Load();
+            using (var peer = new TcpClient("127.0.0.1", port))
+            {
+                var channel = new SessionChannel(peer);
+                byte type; byte[] payload;
+                Assert.True(channel.Receive(out type, out payload));
+                BinaryReader hello = SessionChannel.Reader(payload);
+                byte[] salt = hello.ReadBytes(hello.ReadInt32()); int iterations = hello.ReadInt32(); byte[] challenge = hello.ReadBytes(32);
+                channel.Send(SessionChannel.Authenticate, SessionChannel.Hmac(HostPasswordManager.DeriveKey("Richtig-1", salt, iterations), challenge));
+                Assert.True(channel.Receive(out type, out payload));
+                Assert.Equal(SessionChannel.Accepted, type);
+
+                var packet = new ClipboardPacket { Kind = 1, Text = "vom Client" };
+                channel.Send(SessionChannel.Clipboard, w => SessionChannel.WriteClipboard(w, packet));
+                Assert.True(Ui.WaitUntil(() => Clipboard.GetText() == "vom Client"));
+
+                Ui.Run(() => Clipboard.SetText("vom Host"));
+                channel.Send(SessionChannel.ClipboardRequest, new byte[0]);
+                ClipboardPacket answer = null;
+                while (answer == null && channel.Receive(out type, out payload))
+                    if (type == SessionChannel.Clipboard) answer = SessionChannel.ReadClipboard(SessionChannel.Reader(payload));
+                Assert.Equal(1, answer.Kind);
+                Assert.Equal("vom Host", answer.Text);
+                channel.Send(SessionChannel.Bye, new byte[0]);
+            }
         }
     }
 }

@@ -55,6 +55,19 @@ namespace PrinoRel.Tests
     }
 
     /// <summary>
+    /// Drops files on a control as a drag from the desktop would.
+    /// </summary>
+    internal static class DragAndDrop
+    {
+        public static void Drop(Control target, params string[] paths)
+        {
+            var data = new DataObject(DataFormats.FileDrop, paths);
+            var args = new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
+            typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, new object[] { args });
+        }
+    }
+
+    /// <summary>
     /// Each test starts with no config.ini, licence, trial count, settings or desktop files. The
     /// test script runs everything on a private tmpfs, HOME and XDG_DATA_HOME.
     /// </summary>
