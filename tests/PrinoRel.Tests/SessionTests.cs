@@ -145,11 +145,15 @@ namespace PrinoRel.Tests
             Assert.Contains("abgeschlossen", Ui.Run(() => host.StatusText));
 
             Directory.Delete(Path.Combine(Fresh.Desktop, "Bericht"), true);
+            // Large enough that the transfer is still running when the cancel comes.
+            string big = Path.Combine(Path.GetDirectoryName(source), "Gross");
+            Directory.CreateDirectory(big);
+            File.WriteAllBytes(Path.Combine(big, "gross.bin"), new byte[40 * 1024 * 1024]);
             FieldInfo pending = typeof(ClientDropTargetForm).GetField("transferCancellation", BindingFlags.Instance | BindingFlags.NonPublic);
             Assert.True(Ui.WaitUntil(() => pending.GetValue(target) == null));
             Ui.Run(() =>
             {
-                DragAndDrop.Drop(target, source);
+                DragAndDrop.Drop(target, big);
                 ((TransferCancellation)pending.GetValue(target)).Cancel();
             });
             Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("wurde abgebrochen")));
