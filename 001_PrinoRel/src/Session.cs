@@ -401,7 +401,7 @@ namespace PrinoRel
         {
             new Thread(delegate ()
             {
-                status("Dateien/Ordner werden übertragen …");
+                status("Dateien/Ordner werden auf dem Client-Desktop gespeichert …");
                 try
                 {
                     var files = new List<KeyValuePair<string, string>>();
@@ -620,7 +620,7 @@ namespace PrinoRel
             else if (type == SessionChannel.FileStart)
             {
                 if (incoming != null) incoming.Dispose();
-                if (staging == null) { staging = Path.Combine(Path.GetTempPath(), "PrinoRel-Empfang-" + Guid.NewGuid().ToString("N")); status("Dateien/Ordner werden empfangen …"); }
+                if (staging == null) { staging = Path.Combine(Path.GetTempPath(), "PrinoRel-Empfang-" + Guid.NewGuid().ToString("N")); status("Dateien/Ordner werden auf dem Client-Desktop gespeichert …"); }
                 string path = Path.GetFullPath(Path.Combine(staging, reader.ReadString().Replace('/', Path.DirectorySeparatorChar)));
                 if (!path.StartsWith(staging + Path.DirectorySeparatorChar, StringComparison.Ordinal)) throw new IOException(L10n.T("Ungültiger Dateiname", "Invalid file name"));
                 Directory.CreateDirectory(Path.GetDirectoryName(path));

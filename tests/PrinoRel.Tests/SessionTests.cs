@@ -51,10 +51,14 @@ namespace PrinoRel.Tests
 
         private T OpenForm<T>() where T : Form { return Ui.Run(() => Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible)); }
 
+        /// <summary>
+        /// Ends a running session from the Client before both windows close.
+        /// </summary>
         public void Dispose()
         {
+            if (client != null && Ui.Run(() => client.Session != null)) Ui.Run(() => client.ConnectButton.PerformClick());
+            Ui.WaitUntil(() => OpenForm<ClientViewerForm>() == null && OpenForm<HostSessionControlForm>() == null, 10000);
             Ui.Run(() => { if (client != null) client.Close(); if (host != null) host.Close(); });
-            Ui.WaitUntil(() => OpenForm<ClientViewerForm>() == null && OpenForm<HostSessionControlForm>() == null, 5000);
         }
 
         [Fact]
@@ -203,6 +207,7 @@ namespace PrinoRel.Tests
                 Assert.Equal(1, answer.Kind);
                 Assert.Equal("vom Host", answer.Text);
                 channel.Send(SessionChannel.Bye, new byte[0]);
+                Assert.True(Ui.WaitUntil(() => host.Server.Current == null));
             }
         }
     }
