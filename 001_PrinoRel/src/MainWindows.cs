@@ -16,7 +16,7 @@ namespace PrinoRel
         private readonly Label statusLabel;
         private readonly Label addressLabel;
         private readonly TextBox connectCode;
-        internal readonly Button ConnectButton;
+        private readonly Button connectButton;
         private UserSettings settings;
         private AppConfig config;
         private LanDiscoveryResponder responder;
@@ -37,9 +37,9 @@ namespace PrinoRel
             Button settingsButton = new Button { Text = L10n.T("Einstellungen", "Settings"), Size = new Size(180, 38), Location = new Point(216, 170) };
             settingsButton.Click += delegate { ShowSettings(); ReadConfig(); };
             UiTheme.SecondaryButton(settingsButton); Controls.Add(settingsButton);
-            ConnectButton = new Button { Text = L10n.T("PrinoRel Connect", "PrinoRel Connect"), Size = new Size(180, 38), Location = new Point(406, 170) };
-            ConnectButton.Click += delegate { ToggleConnect(); };
-            UiTheme.SecondaryButton(ConnectButton); Controls.Add(ConnectButton);
+            connectButton = new Button { Text = L10n.T("PrinoRel Connect", "PrinoRel Connect"), Size = new Size(180, 38), Location = new Point(406, 170) };
+            connectButton.Click += delegate { ToggleConnect(); };
+            UiTheme.SecondaryButton(connectButton); Controls.Add(connectButton);
             connectCode = new TextBox { ReadOnly = true, Multiline = true, Location = new Point(26, 226), Size = new Size(560, 110) }; Controls.Add(connectCode);
             UiTheme.ApplyToTree(this);
             try { responder = new LanDiscoveryResponder(config.Port); responder.Start(); }
@@ -55,7 +55,6 @@ namespace PrinoRel
 
         internal HostSessionServer Server { get { return server; } }
         internal string StatusText { get { return statusLabel.Text; } }
-        internal string ConnectText { get { return connectCode.Text; } }
 
         /// <summary>
         /// Reads config.ini again; the listener starts once there is a password.
@@ -94,7 +93,7 @@ namespace PrinoRel
         private void ToggleConnect()
         {
             if (connectActive) { NetworkTools.DisablePrinoRelConnect(); connectActive = false; connectCode.Text = ""; return; }
-            ConnectButton.Enabled = false; connectCode.Text = L10n.T("Router wird gesucht …", "Searching for the router …");
+            connectButton.Enabled = false; connectCode.Text = L10n.T("Router wird gesucht …", "Searching for the router …");
             int port = config.Port;
             new Thread(delegate ()
             {
@@ -103,7 +102,7 @@ namespace PrinoRel
                 {
                     BeginInvoke(new MethodInvoker(delegate
                     {
-                        ConnectButton.Enabled = true; connectActive = code != null;
+                        connectButton.Enabled = true; connectActive = code != null;
                         connectCode.Text = code != null ? L10n.T("Diesen Code an den Helfer weitergeben: ", "Pass this code on to the helper: ") + code : error;
                     }));
                 }

@@ -209,8 +209,6 @@ namespace PrinoRel
             ui = uiControl; channel = connected; status = statusChanged;
         }
 
-        internal HostPresentationManager Presentation { get { return presentation; } }
-
         public void Run()
         {
             try
