@@ -274,7 +274,7 @@ namespace PrinoRel
                 L10n.T("Übertragung abbrechen", "Cancel transfer"),
                 MessageBoxButtons.YesNo,
                 MessageBoxIcon.Question);
-            if (result != DialogResult.Yes)
+            if (result != DialogResult.Yes || transferCancellation == null)
                 return;
 
             cancelButton.Enabled = false;

@@ -410,6 +410,7 @@ namespace PrinoRel
                         else files.Add(new KeyValuePair<string, string>(path, Path.GetFileName(path)));
                     }
                     long total = 0, sent = 0;
+                    int reported = -1;
                     foreach (var file in files) total += new FileInfo(file.Key).Length;
                     byte[] buffer = new byte[64 * 1024];
                     foreach (var file in files)
@@ -422,7 +423,10 @@ namespace PrinoRel
                                 cancellation.ThrowIfCancellationRequested();
                                 byte[] piece = new byte[n]; Buffer.BlockCopy(buffer, 0, piece, 0, n);
                                 channel.Send(SessionChannel.FileData, piece);
-                                sent += n; progress(total == 0 ? 100 : (int)(sent * 100 / total));
+                                sent += n;
+                                // Only a whole new percentage is reported: each report queues one update on the UI thread.
+                                int percent = total == 0 ? 100 : (int)(sent * 100 / total);
+                                if (percent != reported) progress(reported = percent);
                             }
                     }
                     channel.Send(SessionChannel.TransferEnd, new byte[0]);
