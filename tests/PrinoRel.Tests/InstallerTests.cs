@@ -37,7 +37,7 @@ namespace PrinoRel.Tests
         /// </summary>
         private static void ConfirmMessage()
         {
-            var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name Setup windowfocus --sync key Return") { UseShellExecute = false });
+            var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name Setup windowfocus --sync key Return") { UseShellExecute = false });
             Assert.True(search.WaitForExit(30000));
         }
 
