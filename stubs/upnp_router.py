@@ -7,7 +7,7 @@ WANIPConnection service, and answers GetExternalIPAddress, AddPortMapping and De
 from its own table of mappings. Each change of the table is printed as a line on standard output.
 Run it only inside a private network namespace (see PLAN.md / README):
 
-    python3 stubs/upnp_router.py --address 10.77.0.2 --external 203.0.113.10 [--http-port 49000]
+    python3 stubs/upnp_router.py --address 10.77.0.2 --external 203.0.113.10 [--http-port 49000] [--reply-delay 0.5]
 """
 import argparse
 import http.server
@@ -16,6 +16,7 @@ import socket
 import struct
 import sys
 import threading
+import time
 
 SERVICE = "urn:schemas-upnp-org:service:WANIPConnection:1"
 DEVICE = "urn:schemas-upnp-org:device:InternetGatewayDevice:1"
@@ -107,7 +108,7 @@ def serve_http(router, address, port):
     return server.server_address[1]
 
 
-def serve_ssdp(location):
+def serve_ssdp(location, delay):
     udp = socket.socket(socket.AF_INET, socket.SOCK_DGRAM, socket.IPPROTO_UDP)
     udp.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)
     udp.bind(("", 1900))
@@ -122,6 +123,7 @@ def serve_ssdp(location):
             continue
         answer = (f"HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=120\r\nEXT:\r\nLOCATION: {location}\r\n"
                   f"SERVER: PrinoRel-test-router UPnP/1.0\r\nST: {target}\r\nUSN: uuid:prinorel-test-router::{target}\r\n\r\n")
+        time.sleep(delay)
         udp.sendto(answer.encode("ascii"), sender)
 
 
@@ -130,12 +132,13 @@ def main():
     parser.add_argument("--address", required=True, help="this router's address on the LAN, served in LOCATION")
     parser.add_argument("--external", required=True, help="the external address GetExternalIPAddress returns")
     parser.add_argument("--http-port", type=int, default=0)
+    parser.add_argument("--reply-delay", type=float, default=0, help="seconds to wait before each SSDP answer, as a router may within MX")
     options = parser.parse_args()
     port = serve_http(Router(options.external), options.address, options.http_port)
     location = f"http://{options.address}:{port}/rootDesc.xml"
     print(f"listening {location}", flush=True)
     try:
-        serve_ssdp(location)
+        serve_ssdp(location, options.reply_delay)
     except KeyboardInterrupt:
         sys.exit(0)
 

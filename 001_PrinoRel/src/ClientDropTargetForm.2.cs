@@ -125,7 +125,10 @@ namespace PrinoRel {
         }
         private void RequestCancel(object sender, EventArgs e) {
             if (!transferring || transferCancellation == null) return;
-            if (MessageBox.Show(L10n.T("Möchten Sie den Upload abbrechen?","Do you want to cancel the upload?"), L10n.T("Übertragung abbrechen","Cancel transfer"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
+            TransferCancellation asked = transferCancellation;
+            // A transfer that ended while the question was open is left as it is, and so is a newer
+            // one.
+            if (MessageBox.Show(L10n.T("Möchten Sie den Upload abbrechen?","Do you want to cancel the upload?"), L10n.T("Übertragung abbrechen","Cancel transfer"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes || transferCancellation != asked) return;
             // The UI is reset as soon as the user confirms, before the transfer has stopped. The
             // final state is set when EndTransfer receives the cancellation.
             cancelButton.Enabled=false; cancelButton.Visible=false; progressBar.Visible=false; percentLabel.Visible=false; iconBox.Image=normalImage;

@@ -269,12 +269,15 @@ namespace PrinoRel
         {
             if (!transferring || transferCancellation == null)
                 return;
+            TransferCancellation asked = transferCancellation;
             DialogResult result = MessageBox.Show(
                 L10n.T("Möchten Sie den Upload abbrechen?", "Do you want to cancel the upload?"),
                 L10n.T("Übertragung abbrechen", "Cancel transfer"),
                 MessageBoxButtons.YesNo,
                 MessageBoxIcon.Question);
-            if (result != DialogResult.Yes || transferCancellation == null)
+            // A transfer that ended while the question was open is left as it is, and so is a newer
+            // one.
+            if (result != DialogResult.Yes || transferCancellation != asked)
                 return;
 
             cancelButton.Enabled = false;

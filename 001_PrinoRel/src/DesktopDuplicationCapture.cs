@@ -34,10 +34,13 @@ namespace PrinoRel {
     // The object is never returned on failure, so the device created above is disposed here.
     try{output1=sourceOutput.QueryInterface<Output1>();duplication=output1.DuplicateOutput(device);}
     catch(Exception exception){device.Dispose();output1?.Dispose();throw new InvalidOperationException("IDXGIOutputDuplication konnte nicht erstellt werden.",exception);}
+    try{
     OutputDuplicateDescription duplicationDescription=duplication.Description;
     surfaceWidth=duplicationDescription.ModeDescription.Width;
     surfaceHeight=duplicationDescription.ModeDescription.Height;
     stagingTexture=new Texture2D(device,new Texture2DDescription{CpuAccessFlags=CpuAccessFlags.Read,BindFlags=BindFlags.None,Format=Format.B8G8R8A8_UNorm,Width=surfaceWidth,Height=surfaceHeight,OptionFlags=ResourceOptionFlags.None,MipLevels=1,ArraySize=1,SampleDescription=new SampleDescription(1,0),Usage=ResourceUsage.Staging});
+    }
+    catch{duplication.Dispose();output1.Dispose();device.Dispose();throw;}
    }
    public bool Update(){
     Changed=false;dirtyRectangles.Clear();

@@ -223,8 +223,8 @@ namespace PrinoRel
             hint.MouseDown += mouseDown;
             hint.MouseMove += mouseMove;
             hint.MouseUp += mouseUp;
-            // Each label clears the ring on leave, but the form itself has no MouseLeave handler,
-            // so the ring can stay visible after the pointer leaves through the form's own margin.
+            // Each label and the form itself clear the ring on leave, so it also goes when the
+            // pointer leaves through the form's own margin.
             title.MouseLeave += delegate
             {
                 pointerInside = false;
@@ -238,6 +238,11 @@ namespace PrinoRel
             MouseDown += mouseDown;
             MouseMove += mouseMove;
             MouseUp += mouseUp;
+            MouseLeave += delegate
+            {
+                pointerInside = false;
+                Invalidate();
+            };
 
             Paint += delegate(object sender, PaintEventArgs e)
             {

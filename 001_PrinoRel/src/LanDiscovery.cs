@@ -170,9 +170,10 @@ namespace PrinoRel {
         }
 		
         public static string EnablePrinoRelConnect(int port,out string error) {
-            // A mapping that already exists is reused and only the code is rebuilt, which avoids a
-            // second router round-trip.
-            if(connectMapping!=null){error=null; return PrinoRelConnectCode.Create(connectMapping.ExternalAddress,port);}
+            // A mapping that already exists for this port is reused and only the code is rebuilt,
+            // which avoids a second router round-trip. One for another port is removed first.
+            if(connectMapping!=null&&connectMapping.Port==port){error=null; return PrinoRelConnectCode.Create(connectMapping.ExternalAddress,port);}
+            DisablePrinoRelConnect();
             connectMapping=UpnpPortMapping.TryCreate(port,out error);
             return connectMapping==null?null:PrinoRelConnectCode.Create(connectMapping.ExternalAddress,port);
         }

@@ -7,6 +7,7 @@ internal sealed class LanHostPickerDialog : Form {
  private readonly ListBox hosts=new ListBox();
  private readonly Label state=new Label();
  private readonly Button use=new Button();
+ private int searchNumber;
  /// <summary>
  /// Null when nothing is selected; the OK paths check this before closing.
  /// </summary>
@@ -32,16 +33,19 @@ internal sealed class LanHostPickerDialog : Form {
   // Each search starts from an empty list with Use disabled, so a repeated search never shows
   // stale hosts.
   hosts.Items.Clear(); use.Enabled=false; state.Text=L10n.T("Suche läuft …","Searching …");
+  // Only the latest search fills the list; an earlier one still running is ignored.
+  int number=++searchNumber;
   // The search runs on a background thread so the blocking call to FindHosts does not freeze the
   // dialog; the 1500 passed in is its wait time.
   var thread=new System.Threading.Thread(delegate(){List<LanHostInfo> result=LanDiscovery.FindHosts(1500);
    // Results are added through BeginInvoke because list controls may only be touched on the UI
-   // thread; the IsDisposed check skips this when the dialog was closed during the search.
-   if(IsDisposed)return; BeginInvoke((MethodInvoker)delegate{foreach(var h in result)hosts.Items.Add(h);
+   // thread; the IsDisposed check and the catch skip this when the dialog was closed during the
+   // search.
+   if(IsDisposed)return; try{BeginInvoke((MethodInvoker)delegate{if(number!=searchNumber)return;foreach(var h in result)hosts.Items.Add(h);
     // Selecting the first host fires SelectedIndexChanged, which enables the Use button.
     if(hosts.Items.Count>0)hosts.SelectedIndex=0;
     state.Text=result.Count==0?L10n.T("Kein PrinoRel-Host gefunden. Prüfen Sie Host und Windows-Firewall.","No PrinoRel host found. Check the host and Windows Firewall."):L10n.T(result.Count+" Host(s) gefunden",result.Count+" host(s) found");
-   });
+   });}catch(System.InvalidOperationException){}
   });
   // A background thread does not keep the process alive if the dialog and application exit
   // mid-search.

@@ -70,6 +70,7 @@ namespace PrinoRel
         private int frameRate;
         private long sampleNumber;
         private bool started;
+        private bool mediaFoundationStarted;
         private int pendingNeedInput;
         private int pendingHaveOutput;
         private bool asynchronous;
@@ -125,6 +126,7 @@ namespace PrinoRel
                 outputSurfaceHeight = height;
                 frameRate = Math.Max(1, requestedRate);
                 Check(MFExtern.MFStartup(MfStartupVersion, MFStartup.Full));
+                mediaFoundationStarted = true;
 
                 Guid category = encoderMode
                     ? MFTransformCategory.MFT_CATEGORY_VIDEO_ENCODER
@@ -150,6 +152,7 @@ namespace PrinoRel
                 if (activateCount < 1 || activates == null)
                 {
                     FailureReason = encoderMode ? "Kein H.264-Hardwareencoder gefunden." : "Kein H.264-Decoder gefunden.";
+                    Dispose();
                     return false;
                 }
 
@@ -161,7 +164,10 @@ namespace PrinoRel
                     // way.
                     Check(activates[0].ActivateObject(typeof(IMFTransform).GUID, out activated));
                     transform = (IMFTransform)activated;
-                    HardwareActive = true;
+                    // MFTEnumEx stores each MFT's enumeration flags on its activate object; a
+                    // software decoder lacks the hardware flag.
+                    HardwareActive = activates[0].GetUINT32(MFAttributesClsid.MF_TRANSFORM_FLAGS_Attribute, out int transformFlags) >= 0
+                        && (transformFlags & (int)MFT_EnumFlag.Hardware) != 0;
                 }
                 finally
                 {
@@ -296,12 +302,14 @@ namespace PrinoRel
                 input.Value.SetSampleTime(sampleNumber * frameDuration);
                 input.Value.SetSampleDuration(frameDuration);
                 int hr = transform!.ProcessInput(0, input.Value, 0);
-                // The transform still holds output, so that output is returned first. sampleNumber
-                // is not advanced, so the next frame submitted takes this timestamp.
+                // The transform still holds output, so that output is read first and returned, and
+                // this sample is submitted again. sampleNumber advances only when it is accepted.
                 if (hr == MfNotAccepting)
                 {
                     // Der Encoder hat noch ein Ausgabebild bereit; dieses wird zuerst abgeholt.
-                    return ReadOutput();
+                    byte[]? pending = ReadOutput();
+                    if (transform!.ProcessInput(0, input.Value, 0) >= 0) sampleNumber++;
+                    return pending;
                 }
                 Check(hr);
                 sampleNumber++;
@@ -355,7 +363,12 @@ namespace PrinoRel
 
                 IMFSample? outputSample = allocatedSample;
                 if (outputSample == null && outputs[0].pSample != IntPtr.Zero)
+                {
+                    // A sample the transform provides comes with a reference for the caller; the
+                    // managed wrapper holds its own, so that one is released here.
                     outputSample = (IMFSample)Marshal.GetObjectForIUnknown(outputs[0].pSample);
+                    Marshal.Release(outputs[0].pSample);
+                }
                 if (outputSample == null) return null;
 
                 try
@@ -755,11 +768,13 @@ namespace PrinoRel
                 }
                 catch { }
                 // The transform is released once and set to null, so a second call skips this
-                // block. MFShutdown runs on every call.
+                // block. MFShutdown runs once, and only after MFStartup succeeded.
                 Marshal.ReleaseComObject(transform);
                 transform = null;
             }
             eventGenerator = null;
+            if (!mediaFoundationStarted) return;
+            mediaFoundationStarted = false;
             try { MFExtern.MFShutdown(); } catch { }
         }
 

@@ -65,7 +65,7 @@ namespace PrinoRel
     }
     sealed class LanHostPickerDialog:GradientForm
     {
-        readonly ListBox hosts=new ListBox(); readonly Label state=new Label(); readonly Button use=new Button();
+        readonly ListBox hosts=new ListBox(); readonly Label state=new Label(); readonly Button use=new Button(); int searchNumber;
         /// <summary>
         /// Null when nothing is selected.
         /// </summary>
@@ -87,9 +87,11 @@ namespace PrinoRel
         void StartSearch()
         {
             hosts.Items.Clear(); use.Enabled=false; state.Text=L10n.T("Suche läuft …","Searching …");
+            int number=++searchNumber;
             // The 1.5 s search runs off the UI thread, and its results are marshalled back with
-            // BeginInvoke. Preselecting the first entry enables Use through SelectedIndexChanged.
-            new Thread(delegate(){List<LanHostInfo> found=LanDiscovery.FindHosts(1500);if(!IsDisposed)BeginInvoke(new MethodInvoker(delegate(){foreach(LanHostInfo host in found)hosts.Items.Add(host);if(hosts.Items.Count>0)hosts.SelectedIndex=0;state.Text=found.Count==0?L10n.T("Kein PrinoRel-Host gefunden. Prüfen Sie Host und Windows-Firewall.","No PrinoRel host found. Check the host and Windows Firewall."):L10n.T(found.Count.ToString()+" Host(s) gefunden",found.Count.ToString()+" host(s) found");}));}){IsBackground=true}.Start();
+            // BeginInvoke, only for the latest search and while the dialog is open. Preselecting the
+            // first entry enables Use through SelectedIndexChanged.
+            new Thread(delegate(){List<LanHostInfo> found=LanDiscovery.FindHosts(1500);try{if(!IsDisposed)BeginInvoke(new MethodInvoker(delegate(){if(number!=searchNumber)return;foreach(LanHostInfo host in found)hosts.Items.Add(host);if(hosts.Items.Count>0)hosts.SelectedIndex=0;state.Text=found.Count==0?L10n.T("Kein PrinoRel-Host gefunden. Prüfen Sie Host und Windows-Firewall.","No PrinoRel host found. Check the host and Windows Firewall."):L10n.T(found.Count.ToString()+" Host(s) gefunden",found.Count.ToString()+" host(s) found");}));}catch(InvalidOperationException){}}){IsBackground=true}.Start();
         }
     }
 }

@@ -22,9 +22,10 @@ namespace PrinoRel
         public static bool DarkMode { get; private set; }
         public static int ColorProfile { get; private set; }
         static readonly Font ButtonFont = new Font("Segoe UI Semibold", 9.5f);
+        static readonly Font HintFont = new Font("Segoe UI", 7.6f, FontStyle.Regular);
         /// <summary>
         /// Maps each styled button to its style code. PaintButton ignores buttons that are not in
-        /// it.
+        /// it. A button leaves it when it is disposed.
         /// </summary>
         static readonly Dictionary<Button, int> ButtonStyles = new Dictionary<Button, int>();
         public static void SetDarkMode(bool enabled) { SetAppearance(enabled, ColorProfile); }
@@ -54,7 +55,7 @@ namespace PrinoRel
             SeparatorColor = darkMode ? ControlPaint.Light(Primary, .08f) : ControlPaint.Light(Primary, .22f);
             // Buttons are only invalidated here, not restyled. PaintButton reads the palette
             // fields on every paint, so a repaint picks up the new colours. Disposed buttons are
-            // skipped but stay registered.
+            // skipped.
             foreach (Button button in new List<Button>(ButtonStyles.Keys)) if (!button.IsDisposed) button.Invalidate();
         }
         static void BaseButton(Button button)
@@ -71,6 +72,7 @@ namespace PrinoRel
             button.MouseDown -= ButtonStateChanged; button.MouseDown += ButtonStateChanged;
             button.MouseUp -= ButtonStateChanged; button.MouseUp += ButtonStateChanged;
             button.GotFocus -= RemoveButtonFocus; button.GotFocus += RemoveButtonFocus;
+            button.Disposed -= ButtonDisposed; button.Disposed += ButtonDisposed;
             // Shapes the region now, because Resize does not fire if the size is already final.
             ButtonResize(button, EventArgs.Empty);
         }
@@ -95,16 +97,16 @@ namespace PrinoRel
         public static void SecondaryButton(Button button)
         {
             BaseButton(button);
-            ButtonStyles[button] = 1;
-            button.BackColor = Primary;
-            button.ForeColor = Color.White;
+            ButtonStyles[button] = 2;
+            button.BackColor = SoftBlue;
+            button.ForeColor = Navy;
         }
 
         public static void DangerButton(Button button)
         {
             BaseButton(button);
-            ButtonStyles[button] = 1;
-            button.BackColor = Primary;
+            ButtonStyles[button] = 3;
+            button.BackColor = Danger;
             button.ForeColor = Color.White;
         }
 
@@ -117,6 +119,7 @@ namespace PrinoRel
         }
 
         static void ButtonStateChanged(object sender, EventArgs e) { ((Button)sender).Invalidate(); }
+        static void ButtonDisposed(object sender, EventArgs e) { ButtonStyles.Remove((Button)sender); }
 
         static GraphicsPath RoundedPath(Rectangle bounds, int radius)
         {
@@ -149,8 +152,9 @@ namespace PrinoRel
             // enter, leave, down and up only invalidate.
             bool hot = button.Enabled && button.ClientRectangle.Contains(button.PointToClient(Cursor.Position));
 
-            // Style codes are 1 for the filled accent button, 4 for disconnected and 5 for
-            // connected. Any unmatched code gets the neutral surface gradient.
+            // Style codes are 1 for the filled accent button, 3 for danger, 4 for disconnected and
+            // 5 for connected. Any unmatched code, such as 2 for secondary, gets the neutral surface
+            // gradient.
             Color baseTop = style == 5 ? Color.FromArgb(221, 248, 224) : style == 4 ? Color.FromArgb(255, 218, 218) : style == 3 ? Color.FromArgb(204, 118, 126) : style == 1 ? PrimaryLight : (DarkMode ? Color.FromArgb(61, 78, 94) : Color.White);
             Color baseBottom = style == 5 ? Color.FromArgb(166, 224, 174) : style == 4 ? Color.FromArgb(239, 167, 167) : style == 3 ? Danger : style == 1 ? Primary : SoftBlue;
             // The disabled look replaces every style's colours. Hot requires Enabled, so a
@@ -165,9 +169,9 @@ namespace PrinoRel
                 e.Graphics.FillPath(brush, path);
                 if (style == 2) using (Pen border = new Pen(DarkMode ? Color.FromArgb(76, 96, 112) : Color.FromArgb(174, 211, 228))) e.Graphics.DrawPath(border, path);
             }
-            // White text on the filled styles, Navy on the pale connection styles, grey when
-            // disabled.
-            Color textColor = button.Enabled && style != 2 && style != 4 && style != 5 ? Color.White : (!button.Enabled ? (DarkMode ? Color.FromArgb(145, 152, 158) : Color.FromArgb(105, 112, 118)) : Navy);
+            // White text on the filled styles, Navy on the secondary style, a dark navy on the pale
+            // connection styles in either mode, grey when disabled.
+            Color textColor = button.Enabled && style != 2 && style != 4 && style != 5 ? Color.White : (!button.Enabled ? (DarkMode ? Color.FromArgb(145, 152, 158) : Color.FromArgb(105, 112, 118)) : style == 2 ? Navy : Color.FromArgb(20, 40, 61));
             TextRenderer.DrawText(e.Graphics, button.Text, button.Font, button.ClientRectangle, textColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         }
 
@@ -213,7 +217,7 @@ namespace PrinoRel
             if (root is CheckBox) { root.BackColor = Color.Transparent; root.ForeColor = IsOnLightSurface(root) ? Navy : Color.White; }
             // Tested before Label, and the else stops the general Label branch from also running
             // for hint labels.
-            if (root is HintLabel) { root.BackColor = Color.Transparent; root.ForeColor = IsOnLightSurface(root) ? Color.FromArgb(76, 82, 88) : Color.FromArgb(218, 232, 246); root.Font = new Font("Segoe UI", 7.6f, FontStyle.Regular); }
+            if (root is HintLabel) { root.BackColor = Color.Transparent; root.ForeColor = IsOnLightSurface(root) ? Color.FromArgb(76, 82, 88) : Color.FromArgb(218, 232, 246); root.Font = HintFont; }
             else if (root is Label) { root.BackColor = Color.Transparent; if (root.ForeColor != Color.White) root.ForeColor = IsOnLightSurface(root) ? Navy : Color.White; }
             Button button = root as Button;
             int style;

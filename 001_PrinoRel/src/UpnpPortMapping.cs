@@ -18,6 +18,7 @@ namespace PrinoRel
         private readonly int port;
 
         public IPAddress ExternalAddress { get; private set; }
+        public int Port { get { return port; } }
 
         private UpnpPortMapping(Uri control, string service, int mappedPort)
         {
@@ -120,10 +121,12 @@ namespace PrinoRel
 
         /// <summary>
         /// Sends one SSDP M-SEARCH per search target. It returns the LOCATION of the first reply
-        /// that has one, from whichever device answers, or null if none arrives.
+        /// that names a gateway or WAN connection; failing that, the first LOCATION of any other
+        /// device, or null if none arrives.
         /// </summary>
         private static Uri DiscoverGateway()
         {
+            Uri otherDevice = null;
             using (UdpClient client = new UdpClient())
             {
                 // Each Receive waits at most 2.2 s, and a timeout throws SocketException, which
@@ -158,7 +161,10 @@ namespace PrinoRel
                             if (line.StartsWith("LOCATION:", StringComparison.OrdinalIgnoreCase))
                             {
                                 string url = line.Substring(line.IndexOf(':') + 1).Trim();
-                                return new Uri(url);
+                                // A TV or NAS may answer the root-device search before the router.
+                                if (response.Contains("InternetGatewayDevice") || response.Contains("WANIPConnection") || response.Contains("WANPPPConnection"))
+                                    return new Uri(url);
+                                if (otherDevice == null) otherDevice = new Uri(url);
                             }
                         }
                     }
@@ -168,7 +174,7 @@ namespace PrinoRel
                     }
                 }
             }
-            return null;
+            return otherDevice;
         }
 
         /// <summary>

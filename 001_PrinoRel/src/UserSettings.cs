@@ -115,7 +115,7 @@ namespace PrinoRel
 
         /// <summary>
         /// Never throws. Recognised keys override the defaults, then the revision migrations run. A
-        /// failure partway keeps the values read so far and still migrates.
+        /// failure partway keeps the values read so far and neither migrates nor saves them.
         /// </summary>
         public static UserSettings Load()
         {
@@ -257,7 +257,7 @@ namespace PrinoRel
                     }
                 }
             }
-            catch { }
+            catch { return settings; }
 
             // Steps run in ascending order, each when the stored revision is below its threshold.
             // An old file passes through every later step, and later steps override earlier ones.

@@ -32,15 +32,6 @@ namespace PrinoRel.Tests
             return Process.Start(info);
         }
 
-        /// <summary>
-        /// Presses Enter in the program's message box, as a user would.
-        /// </summary>
-        private static void ConfirmMessage()
-        {
-            var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name Setup windowfocus --sync key Return") { UseShellExecute = false });
-            Assert.True(search.WaitForExit(30000));
-        }
-
         [Fact]
         public void StarterReturnsTheScriptsExitCodeAndOneWithoutAScript()
         {
@@ -54,7 +45,7 @@ namespace PrinoRel.Tests
 
             Directory.Delete(Path.Combine(folder, "PrinoRel-Dateien"), true);
             Process withoutScript = Run(Path.Combine(folder, "PrinoRel-Installerstart.exe"));
-            ConfirmMessage();
+            Ui.ConfirmMessage("Setup");
             Assert.True(withoutScript.WaitForExit(30000));
             Assert.Equal(1, withoutScript.ExitCode);
         }

@@ -163,6 +163,18 @@ namespace PrinoRel.Tests
             Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("wurde abgebrochen")));
             Assert.Empty(Directory.GetFileSystemEntries(Fresh.Desktop));
             Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "PrinoRel-Empfang-*"));
+
+            // The cancel question stays open while its transfer ends and a newer one is dropped:
+            // its Yes leaves the newer one running.
+            Button cancel = Ui.Run(() => target.Controls.OfType<Button>().Single());
+            bool answered = false;
+            Ui.Post(() => { DragAndDrop.Drop(target, big); cancel.PerformClick(); answered = true; });
+            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("auf dem Client-Desktop gespeichert") && pending.GetValue(target) == null));
+            TransferCancellation newer = Ui.Run(() => { DragAndDrop.Drop(target, source); return (TransferCancellation)pending.GetValue(target); });
+            Ui.ConfirmMessage("abbrechen");
+            Assert.True(Ui.WaitUntil(() => answered));
+            Assert.False(newer.IsCancellationRequested);
+            Assert.True(Ui.WaitUntil(() => pending.GetValue(target) == null));
         }
 
         [Fact]

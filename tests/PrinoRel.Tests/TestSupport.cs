@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
@@ -37,6 +38,15 @@ namespace PrinoRel.Tests
             DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
             while (DateTime.UtcNow < end) { if (Run(condition)) return true; Thread.Sleep(50); }
             return false;
+        }
+
+        /// <summary>
+        /// Presses Enter in the message box whose title holds this word, as a user would.
+        /// </summary>
+        public static void ConfirmMessage(string title)
+        {
+            var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name " + title + " windowfocus --sync key Return") { UseShellExecute = false });
+            Assert.True(search.WaitForExit(30000));
         }
 
         /// <summary>
