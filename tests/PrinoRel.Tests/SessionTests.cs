@@ -165,7 +165,9 @@ namespace PrinoRel.Tests
             Assert.Empty(Directory.GetDirectories(Path.GetTempPath(), "PrinoRel-Empfang-*"));
 
             // The cancel question stays open while its transfer ends and a newer one is dropped:
-            // its Yes leaves the newer one running.
+            // its Yes leaves the newer one running. The pointer leaves the viewer first: Host and Client
+            // share one screen here, and its moves would be sent back.
+            Ui.Run(() => Cursor.Position = new Point(1270, 10));
             Button cancel = Ui.Run(() => target.Controls.OfType<Button>().Single());
             bool answered = false;
             Ui.Post(() => { DragAndDrop.Drop(target, big); cancel.PerformClick(); answered = true; });
