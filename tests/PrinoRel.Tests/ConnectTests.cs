@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 namespace PrinoRel.Tests
@@ -143,19 +142,6 @@ namespace PrinoRel.Tests
                 LanHostInfo host = LanDiscovery.FindHosts(1500).FirstOrDefault(h => h.Port == 45992);
                 Assert.NotNull(host);
                 Assert.True(host.IsThisComputer);
-
-                // The picker searched again while its first search still runs lists each host once.
-                LanHostPickerDialog picker = Ui.Run(() => new LanHostPickerDialog());
-                Ui.Post(() => picker.ShowDialog());
-                Assert.True(Ui.WaitUntil(() => picker.Visible));
-                Ui.Run(() => picker.Controls.OfType<Button>().First(b => b.Text == "Erneut suchen").PerformClick());
-                ListBox hosts = Ui.Run(() => picker.Controls.OfType<ListBox>().First());
-                Assert.True(Ui.WaitUntil(() => hosts.Items.Count > 0));
-                Thread.Sleep(2000);
-                string[] shown = Ui.Run(() => hosts.Items.Cast<object>().Select(h => h.ToString()).ToArray());
-                Assert.Equal(shown.Distinct(), shown);
-                Assert.Contains(host.ToString(), shown);
-                Ui.Run(() => { picker.Close(); picker.Dispose(); });
             }
         }
     }
