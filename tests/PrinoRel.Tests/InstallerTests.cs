@@ -15,8 +15,8 @@ namespace PrinoRel.Tests
     public class InstallerTests
     {
         private static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(InstallerTests).Assembly.Location), "../../../../.."));
-        private static string Starter { get { return Path.Combine(Root, "002_part/bin/Release/net48/PrinoRel-Installerstart.exe"); } }
-        private static string Setup { get { return Path.Combine(Root, "003_part/bin/Release/net48/PrinoRel-Setup.exe"); } }
+        private static string Starter { get { return Path.Combine(Root, "PrinoRel-Installerstart/bin/Release/net48/PrinoRel-Installerstart.exe"); } }
+        private static string Setup { get { return Path.Combine(Root, "PrinoRel-Setup/bin/Release/net48/PrinoRel-Setup.exe"); } }
 
         private static string NewFolder()
         {
