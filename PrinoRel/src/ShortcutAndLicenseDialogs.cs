@@ -122,11 +122,11 @@ namespace PrinoRel
             Controls.Add(heading);
             stateLabel = new Label { Location = new Point(33, 72), Size = new Size(640, 48), ForeColor = UiTheme.Teal, Font = new Font("Segoe UI Semibold", 10) };
             Controls.Add(stateLabel);
-            var lNameLabel = new Label { Text = L10n.T("Name des Lizenznehmers","Licensee name"), AutoSize = true, Location = new Point(33, 132) }; Controls.Add(lNameLabel);
+            var nameLabel = new Label { Text = L10n.T("Name des Lizenznehmers","Licensee name"), AutoSize = true, Location = new Point(33, 132) }; Controls.Add(nameLabel);
             nameBox = new TextBox { Location = new Point(33, 158), Size = new Size(640, 29), TabIndex = 0 }; Controls.Add(nameBox);
-            var nlblEmail = new Label { Text = L10n.T("E-Mail-Adresse der Bestellung","Order email address"), AutoSize = true, Location = new Point(33, 205) }; Controls.Add(nlblEmail);
+            var emailLabel = new Label { Text = L10n.T("E-Mail-Adresse der Bestellung","Order email address"), AutoSize = true, Location = new Point(33, 205) }; Controls.Add(emailLabel);
             emailBox = new TextBox { Location = new Point(33, 231), Size = new Size(640, 29), TabIndex = 1 }; Controls.Add(emailBox);
-            var lblCode = new Label { Text = L10n.T("Persönlicher Freischaltcode","Personal activation code"), AutoSize = true, Location = new Point(33, 278) }; Controls.Add(lblCode);
+            var codeLabel = new Label { Text = L10n.T("Persönlicher Freischaltcode","Personal activation code"), AutoSize = true, Location = new Point(33, 278) }; Controls.Add(codeLabel);
             codeBox = new TextBox { Location = new Point(33, 304), Size = new Size(640, 108), Multiline = true, ScrollBars = ScrollBars.Vertical, TabIndex = 2 }; Controls.Add(codeBox);
             var hint = new HintLabel { Text = L10n.T("Die Lizenz schaltet ausgehende Client-Verbindungen frei und darf auf mehreren eigenen PCs verwendet werden. Der Host zum Annehmen von Fernhilfe bleibt kostenlos.","The licence unlocks outgoing client connections and may be used on several of your own PCs. The host for receiving remote help remains free."), Location = new Point(35, 423), Size = new Size(635, 42) };
             Controls.Add(hint);
