@@ -100,7 +100,7 @@ namespace PrinoRel
             Controls.Add(cancelButton);
             cancelButton.BringToFront();
 
-            DragEventHandler drop = delegate(object sender, DragEventArgs e)
+            DragEventHandler entered = delegate(object sender, DragEventArgs e)
             {
                 if (!transferring && e.Data != null
                     && e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -113,7 +113,7 @@ namespace PrinoRel
                     }
                 }
             };
-            DragEventHandler enter = delegate(object sender, DragEventArgs e)
+            DragEventHandler over = delegate(object sender, DragEventArgs e)
             {
                 if (!transferring && e.Data != null
                     && e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -127,7 +127,7 @@ namespace PrinoRel
                 if (!transferring)
                     iconBox.Image = normalImage;
             };
-            DragEventHandler receiveDrop = delegate(object sender, DragEventArgs e)
+            DragEventHandler dropped = delegate(object sender, DragEventArgs e)
             {
                 iconBox.Image = normalImage;
                 if (transferring)
@@ -147,9 +147,9 @@ namespace PrinoRel
             // Handlers are bound by position: the file-list check runs on DragEnter and the
             // format-only check on DragOver. The child controls cover the form, so each needs its
             // own handlers; the cancel button gets none.
-            AttachDragEvents(this, drop, enter, leave, receiveDrop);
-            AttachDragEvents(iconBox, drop, enter, leave, receiveDrop);
-            AttachDragEvents(percentLabel, drop, enter, leave, receiveDrop);
+            AttachDragEvents(this, entered, over, leave, dropped);
+            AttachDragEvents(iconBox, entered, over, leave, dropped);
+            AttachDragEvents(percentLabel, entered, over, leave, dropped);
 
             MouseEventHandler mouseDown = delegate(object sender, MouseEventArgs e)
             {
