@@ -47,7 +47,7 @@ namespace PrinoRel
                 XmlDocument desc = new XmlDocument();
                 // Keeps the parser from fetching anything the router's description refers to.
                 desc.XmlResolver = null;
-                using (System.Net.WebClient client = new System.Net.WebClient())
+                using (WebClient client = new WebClient())
                     desc.LoadXml(client.DownloadString(location));
 
                 XmlNode serviceNode = null;
@@ -77,11 +77,11 @@ namespace PrinoRel
                 UpnpPortMapping mapping = new UpnpPortMapping(control, service, port);
 
                 string externalResponse = mapping.Invoke("GetExternalIPAddress", "");
-                string externalXml = ReadXmlValue(externalResponse, "NewExternalIPAddress");
+                string externalText = ReadXmlValue(externalResponse, "NewExternalIPAddress");
                 IPAddress external;
                 // An empty or unparseable answer fails TryParse and is reported the same way as a
                 // private address.
-                if (!IPAddress.TryParse(externalXml, out external) || NetworkTools.IsPrivateAddress(external))
+                if (!IPAddress.TryParse(externalText, out external) || NetworkTools.IsPrivateAddress(external))
                 {
                     error = L10n.T("Der Internetanbieter stellt keine direkt erreichbare öffentliche IPv4-Adresse bereit (möglicherweise CGNAT).", "The internet provider does not supply a directly reachable public IPv4 address (possibly CGNAT).");
                     return null;
@@ -188,7 +188,7 @@ namespace PrinoRel
                 IPAddress remote;
                 if (!IPAddress.TryParse(destination.Host, out remote))
                     remote = Dns.GetHostAddresses(destination.Host)[0];
-                using (System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 {
                     socket.Connect(new IPEndPoint(remote, destination.Port > 0 ? destination.Port : 80));
                     return ((IPEndPoint)socket.LocalEndPoint).Address.ToString();
@@ -208,8 +208,7 @@ namespace PrinoRel
                 "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" s:encodingStyle=\"http://schemas.xmlsoap.org/soap/encoding/\">" +
                 "<s:Body><u:" + action + " xmlns:u=\"" + serviceType + "\">" + arguments + "</u:" + action + "></s:Body></s:Envelope>";
             byte[] data = Encoding.UTF8.GetBytes(body);
-            WebRequest request = WebRequest.Create(controlUrl);
-            HttpWebRequest http = (HttpWebRequest)request;
+            HttpWebRequest http = (HttpWebRequest)WebRequest.Create(controlUrl);
             http.Method = "POST";
             http.ContentType = "text/xml; charset=\"utf-8\"";
             http.Headers["SOAPACTION"] = "\"" + serviceType + "#" + action + "\"";
@@ -239,8 +238,7 @@ namespace PrinoRel
             // dropped the entry. A second call sends another delete that fails silently.
             try
             {
-                int capturedPort = port;
-                Invoke("DeletePortMapping", "<NewRemoteHost></NewRemoteHost><NewExternalPort>" + capturedPort + "</NewExternalPort><NewProtocol>TCP</NewProtocol>");
+                Invoke("DeletePortMapping", "<NewRemoteHost></NewRemoteHost><NewExternalPort>" + port + "</NewExternalPort><NewProtocol>TCP</NewProtocol>");
             }
             catch { }
         }
