@@ -100,8 +100,8 @@ namespace PrinoRel {
      long dirtyArea=0;
      // Overlapping rectangles are counted twice, so the percentage is capped at 100; e.g. 960x540
      // dirty on 1920x1080 gives 25.
-     foreach(Rectangle rectangle in dirtyRectangles)dirtyArea+=(long)rectangle.Width*(long)rectangle.Height;
-     long surfaceArea=Math.Max(1L,(long)surfaceWidth*(long)surfaceHeight);
+     foreach(Rectangle rectangle in dirtyRectangles)dirtyArea+=(long)rectangle.Width*rectangle.Height;
+     long surfaceArea=Math.Max(1L,(long)surfaceWidth*surfaceHeight);
      DesktopDuplicationCapture.lastDirtyAreaPercent=Math.Min(100d,dirtyArea*100d/surfaceArea);
      Changed=dirtyRectangles.Count>0;
      if(!Changed){desktopResource?.Dispose();desktopResource=null;return currentBitmap!=null;}
@@ -116,7 +116,7 @@ namespace PrinoRel {
      try{
       // The bitmap is reused so pixels outside the dirty rectangles keep the previous frame. A new
       // bitmap is created only when none exists, and then fullUpdate covered the whole surface.
-      var bitmap=(Bitmap)(currentBitmap??new Bitmap(surfaceWidth,surfaceHeight,PixelFormat.Format32bppArgb));
+      var bitmap=currentBitmap??new Bitmap(surfaceWidth,surfaceHeight,PixelFormat.Format32bppArgb);
       var lockRectangle=new Rectangle(0,0,surfaceWidth,surfaceHeight);
       var bitmapData=bitmap.LockBits(lockRectangle,ImageLockMode.WriteOnly,PixelFormat.Format32bppArgb);
       try{
