@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 namespace PrinoRel
 {
     /// <summary>
@@ -64,7 +65,7 @@ namespace PrinoRel
                 var messageId = message.ToInt32();
                 var keyDown = messageId == WmKeyDown || messageId == WmSysKeyDown;
                 var keyUp = messageId == WmKeyUp || messageId == WmSysKeyUp;
-                var altEscape = keyboard.VirtualKey == 0x1B &&
+                var altEscape = keyboard.VirtualKey == (uint)Keys.Escape &&
                     (keyboard.Flags & LlkhfAltDown) != 0;
                 if (physical && altEscape && enabled())
                 {
@@ -82,7 +83,7 @@ namespace PrinoRel
                 }
                 // An Escape release outside the guarded case also clears the latch, for example
                 // when Alt is released first.
-                if (keyUp && keyboard.VirtualKey == 0x1B) escapeDown = false;
+                if (keyUp && keyboard.VirtualKey == (uint)Keys.Escape) escapeDown = false;
             }
             return CallNextHookEx(hook, code, message, data);
         }
