@@ -62,7 +62,6 @@ namespace PrinoRel
         {
             button.FlatStyle = FlatStyle.Flat; button.FlatAppearance.BorderSize = 0; button.Cursor = Cursors.Hand;
             button.TabStop = false; button.Font = ButtonFont; button.UseVisualStyleBackColor = false;
-            button.FlatAppearance.BorderSize = 0;
             // Removing before adding keeps one handler per event. ApplyToTree calls the style
             // methods again on already-styled buttons.
             button.Paint -= PaintButton; button.Paint += PaintButton;

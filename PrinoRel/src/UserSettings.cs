@@ -103,10 +103,10 @@ namespace PrinoRel
                 string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PrinoRel");
                 Directory.CreateDirectory(dir);
                 string path = Path.Combine(dir, "settings.ini");
-                string oldLegacy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DesktopBruecke", "settings.ini");
+                string legacyPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DesktopBruecke", "settings.ini");
                 try
                 {
-                    if (!File.Exists(path) && File.Exists(oldLegacy)) File.Copy(oldLegacy, path);
+                    if (!File.Exists(path) && File.Exists(legacyPath)) File.Copy(legacyPath, path);
                 }
                 catch { }
                 return path;
