@@ -664,8 +664,8 @@ namespace PrinoRel
             if (nv12.Length < requiredBytes) return null;
 
             var bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-            Rectangle rect1 = new Rectangle(0, 0, width, height);
-            BitmapData bitmapData = bitmap.LockBits(rect1, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            Rectangle lockRectangle = new Rectangle(0, 0, width, height);
+            BitmapData bitmapData = bitmap.LockBits(lockRectangle, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
             try
             {
                 fixed (byte* nv12Ptr = nv12)
@@ -674,7 +674,7 @@ namespace PrinoRel
                     byte* uvBase = nv12Ptr + stride * surfaceHeight;
                     for (int y = 0; y < height; y++)
                     {
-                        byte* row = (byte*)(void*)(IntPtr)bitmapData.Scan0 + y * bitmapData.Stride;
+                        byte* row = (byte*)bitmapData.Scan0 + y * bitmapData.Stride;
                         for (int x = 0; x < width; x++)
                         {
                             int c = yBase[y * stride + x] - 16;

@@ -128,7 +128,7 @@ namespace PrinoRel
 
             Panel leftSeparator = Separator(leftX, 195, leftWidth);
             generalTab.Controls.Add(leftSeparator);
-            Label quality = Heading(L10n.T("Verbindungsgeschwindigkeit und Bildqualität", "Connection speed and image quality"), leftX, 209); generalTab.Controls.Add(quality);
+            Label qualityHeading = Heading(L10n.T("Verbindungsgeschwindigkeit und Bildqualität", "Connection speed and image quality"), leftX, 209); generalTab.Controls.Add(qualityHeading);
             videoQuality = NewCombo(leftX, 232, leftWidth);
             videoQuality.Items.Add(L10n.T("Kurze Latenz – geringere Bildqualität", "Low latency – lower image quality"));
             videoQuality.Items.Add(L10n.T("Ausgewogen – normale Latenz und mittlere Bildqualität", "Balanced – normal latency and medium image quality"));
@@ -145,8 +145,8 @@ namespace PrinoRel
             generalTab.Controls.Add(videoQualityHint);
             UpdateVideoQualityHint();
 
-            Panel separator1 = Separator(leftX, 331, leftWidth);
-            generalTab.Controls.Add(separator1);
+            Panel hostPasswordSeparator = Separator(leftX, 331, leftWidth);
+            generalTab.Controls.Add(hostPasswordSeparator);
             Button hostPasswordButton = new Button();
             hostPasswordButton.Text = L10n.T("Host-Kennwort ändern  ›", "Change host password  ›");
             hostPasswordButton.AutoSize = true; hostPasswordButton.MinimumSize = new Size(200, 32);
@@ -294,9 +294,9 @@ namespace PrinoRel
                     }
                 }
             }
-            foreach (Control ccontrol in connectionControls) {
-                generalTab.Controls.Remove(ccontrol);
-                connectionTab.Controls.Add(ccontrol);
+            foreach (Control connectionControl in connectionControls) {
+                generalTab.Controls.Remove(connectionControl);
+                connectionTab.Controls.Add(connectionControl);
             }
             // The left separator at y 195 passes the position test and moves with the others; it
             // is hidden here because the quality heading now starts the tab at y 14.
@@ -304,10 +304,10 @@ namespace PrinoRel
             // New coordinates for the moved controls, which now start near the top of the
             // connection tab. Positions chosen in the first layout above only matter for the move
             // test.
-            quality.Location = new Point(leftX, 14);
+            qualityHeading.Location = new Point(leftX, 14);
             videoQuality.Location = new Point(leftX, 36);
             videoQualityHint.Location = new Point(leftX, 68); videoQualityHint.Size = new Size(leftWidth, 46);
-            separator1.Location = new Point(leftX, 118);
+            hostPasswordSeparator.Location = new Point(leftX, 118);
             hostPasswordButton.Location = new Point(leftX, 132);
             hostPasswordInfo.Location = new Point(leftX, 170); hostPasswordInfo.Size = new Size(leftWidth, 54);
             connectionSeparator.Location = new Point(leftX, 228);
@@ -346,7 +346,7 @@ namespace PrinoRel
             clientMicrophone = NewAudioCheck(L10n.T("Mikrofon des Client-PCs am Host wiedergeben", "Play client PC microphone on the host"), settings.SendClientMicrophone, 22, 140);
             audioTab.Controls.Add(clientMicrophone);
             audioTab.Controls.Add(Separator(22, 178, 690));
-            Label quality2 = Heading(L10n.T("Audioqualität", "Audio quality"), 22, 194); audioTab.Controls.Add(quality2);
+            Label audioQualityHeading = Heading(L10n.T("Audioqualität", "Audio quality"), 22, 194); audioTab.Controls.Add(audioQualityHeading);
             Label bitrateLabel = Heading(L10n.T("Datenrate:", "Bit rate:"), 22, 228); audioTab.Controls.Add(bitrateLabel);
             audioBitrate = NewCombo(145, 221, 205);
             foreach (int bitrate in new int[] { 64, 96, 128, 192 }) audioBitrate.Items.Add(bitrate + " kbps");
