@@ -5,7 +5,7 @@ It does the part of a router's work that UpnpPortMapping uses: it answers SSDP M
 (multicast 239.255.255.250:1900) with a LOCATION, serves a device description with one
 WANIPConnection service, and answers GetExternalIPAddress, AddPortMapping and DeletePortMapping
 from its own table of mappings. Each change of the table is printed as a line on standard output.
-Run it only inside a private network namespace (see PLAN.md / README):
+Run it only inside a private network namespace (see README):
 
     python3 stubs/upnp_router.py --address 10.77.0.2 --external 203.0.113.10 [--http-port 49000] [--reply-delay 0.5]
 """
