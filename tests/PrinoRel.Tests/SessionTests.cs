@@ -143,10 +143,10 @@ namespace PrinoRel.Tests
             ClientDropTargetForm target = OpenForm<ClientDropTargetForm>();
 
             Ui.Run(() => DragAndDrop.Drop(target, source));
-            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("auf dem Client-Desktop gespeichert")));
+            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("abgeschlossen – auf dem Client-Desktop gespeichert")));
             Assert.Equal("Hallo Client", File.ReadAllText(Path.Combine(Fresh.Desktop, "Bericht", "notiz.txt")));
             Assert.Equal(large, File.ReadAllBytes(Path.Combine(Fresh.Desktop, "Bericht", "Anhang", "bild.bin")));
-            Assert.Contains("abgeschlossen", Ui.Run(() => host.StatusText));
+            Assert.True(Ui.WaitUntil(() => host.StatusText.Contains("abgeschlossen")));
 
             Directory.Delete(Path.Combine(Fresh.Desktop, "Bericht"), true);
             // Large enough that the transfer is still running when the cancel comes.
@@ -171,7 +171,7 @@ namespace PrinoRel.Tests
             Button cancel = Ui.Run(() => target.Controls.OfType<Button>().Single());
             bool answered = false;
             Ui.Post(() => { DragAndDrop.Drop(target, big); cancel.PerformClick(); answered = true; });
-            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("auf dem Client-Desktop gespeichert") && pending.GetValue(target) == null));
+            Assert.True(Ui.WaitUntil(() => client.StatusText.Contains("abgeschlossen – auf dem Client-Desktop gespeichert") && pending.GetValue(target) == null));
             TransferCancellation newer = Ui.Run(() => { DragAndDrop.Drop(target, source); return (TransferCancellation)pending.GetValue(target); });
             Ui.ConfirmMessage("abbrechen");
             Assert.True(Ui.WaitUntil(() => answered));
